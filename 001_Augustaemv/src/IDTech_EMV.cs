@@ -10,7 +10,7 @@ using IDTechSDK;
 
 namespace Augusta_emv
 {
-    internal class IDTech_emv
+    public class IDTech_emv
     {
         #region General Information Methods
 
@@ -1714,7 +1714,7 @@ namespace Augusta_emv
 
                 // isMSREncryptionEnabled is updated only when the query returns 0. On failure it
                 // keeps its previous value.
-                if(IDT_Device.SharedController.config_getEncryptionControl(ref encryptAll, ref encryptionControl) == 0)
+                if(IDT_Device.sharedController.config_getEncryptionControl(ref encryptAll, ref encryptionControl) == 0)
                 {
                     IDT_Device.isMSREncryptionEnabled = encryptAll;
                 }

@@ -15,7 +15,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Augusta_KB_device
 {
-    class IDTech_device
+    public class IDTech_device
     {
         [DllImport("DecryptDLL.dll")]
         public static extern Byte GetCheckValue_Sha2(byte[] checkValueData, string m_sInitalMacKey, string m_sKSNData, byte[] m_sInputData);
@@ -1080,7 +1080,7 @@ namespace Augusta_KB_device
             // status reads 0, which turns the LED off and ends the loop.
             while (IDT_Device._ledStatus == 2)
             {
-                IDT_Device.SharedController.device_controlBeep(1, 4000, 500);
+                IDT_Device.sharedController.device_controlBeep(1, 4000, 500);
 
                 Debug.WriteLine("ListenForCardRemoval");
 

@@ -18,7 +18,7 @@ using IDTechSDK;
 
 namespace Augusta_parse
 {
-    class IDTech_parse
+    public class IDTech_parse
     {
         public static string DLL_Version()
         {

@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Threading;
+using Augusta_parse;
+
+namespace IDTechSDK
+{
+    /// <summary>
+    /// The transport to the reader: commands go out and replies come back through sendCommand, and a
+    /// listener hands every other frame the reader sends to the parser. The reader is the stand-in
+    /// in stubs/, as these machines have no USB reader.
+    /// </summary>
+    public class IDTechComm
+    {
+        public const byte ACK = 0x06;
+        public const byte NAK = 0x15;
+
+        public static readonly CardReaderStub reader = new CardReaderStub();
+
+        public static byte[] _lastResponse;
+        public static bool inRKI;
+
+        // Transport settings the parts pass on for the transaction in progress.
+        static int listenTimeout;
+        static bool additionalData, expectNoResponse, continueWhenNoResponse;
+
+        static readonly object exchange = new object();
+        static readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
+        static volatile bool listenHeld, emvListenHeld;
+
+        public bool processingEMV;
+        public bool isAlternate;
+        public bool burstMode;
+        public bool autoPoll;
+
+        static IDTechComm()
+        {
+            reader.frameSent += frame => received.Add(frame);
+            new Thread(listen) { IsBackground = true, Name = "reader listener" }.Start();
+        }
+
+        // Hands each frame that is not a command's reply to the parser, unless the listener is held.
+        static void listen()
+        {
+            foreach (byte[] frame in received.GetConsumingEnumerable())
+            {
+                while (listenHeld || emvListenHeld)
+                    Thread.Sleep(10);
+                try
+                {
+                    IDTech_parse.processReceivedData(IDT_Device._deviceType, frame);
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine("listener: " + ex);
+                }
+            }
+        }
+
+        // NGA frame: 02, payload length (low, high), payload, LRC (XOR), checksum (sum), 03
+        internal static byte[] frame(byte[] payload)
+        {
+            byte[] framed = new byte[payload.Length + 6];
+            framed[0] = 0x02;
+            framed[1] = (byte)payload.Length;
+            framed[2] = (byte)(payload.Length >> 8);
+            Array.Copy(payload, 0, framed, 3, payload.Length);
+            foreach (byte b in payload)
+            {
+                framed[framed.Length - 3] ^= b;
+                framed[framed.Length - 2] += b;
+            }
+            framed[framed.Length - 1] = 0x03;
+            return framed;
+        }
+
+        /// <summary>
+        /// With calcLRC the payload is framed and the reply's payload comes back; without, both go
+        /// as they are. No reply gives {0x00} and TIMEOUT_ERROR.
+        /// </summary>
+        public static RETURN_CODE sendCommand(byte[] cmd, ref byte[] response, bool calcLRC, int timeoutMs = 3000)
+        {
+            byte[] reply;
+            lock (exchange)
+            {
+                reply = reader.exchange(calcLRC ? frame(cmd) : cmd);
+            }
+            // a reply, or none where none was expected, ends a hold from pauseEMVListen
+            if (reply != null || expectNoResponse || continueWhenNoResponse)
+                emvListenHeld = false;
+            expectNoResponse = false;
+            continueWhenNoResponse = false;
+
+            RETURN_CODE status = RETURN_CODE.SUCCESS;
+            if (reply == null)
+            {
+                reply = new byte[] { 0x00 };
+                status = RETURN_CODE.TIMEOUT_ERROR;
+            }
+            else if (calcLRC)
+            {
+                if (IDT_Device.IsEligible(reply))
+                    reply = Common.subBytes(reply, 3, reply.Length - 6);
+                else
+                {
+                    reply = new byte[] { 0x00 };
+                    status = RETURN_CODE.BAD_RESPONSE;
+                }
+            }
+            response = reply;
+            _lastResponse = reply;
+            return status;
+        }
+
+        public static void setListenTimeout(int milliseconds)
+        {
+            listenTimeout = milliseconds;
+        }
+
+        // Drops what the reader sent for the transaction that is being cancelled.
+        public static void transactionCancel()
+        {
+            byte[] frame;
+            while (received.TryTake(out frame)) { }
+            additionalData = false;
+        }
+
+        public static void waitForAdditionalData(bool wait)
+        {
+            additionalData = wait;
+        }
+
+        public static void cancelWaitForAdditionalData()
+        {
+            additionalData = false;
+        }
+
+        public static void noResponse()
+        {
+            expectNoResponse = true;
+        }
+
+        public static void emvCallbackContinueWhenNoResponse()
+        {
+            continueWhenNoResponse = true;
+        }
+
+        internal static void holdListener(bool hold)
+        {
+            listenHeld = hold;
+            if (!hold)
+                emvListenHeld = false;
+        }
+
+        public bool isListeningForEMV()
+        {
+            return processingEMV && !emvListenHeld;
+        }
+
+        public RETURN_CODE insertCommand(byte[] cmd, ref byte[] response, bool calcLRC)
+        {
+            return sendCommand(cmd, ref response, calcLRC);
+        }
+
+        // Holds the listener until the next command's reply is in (or, where none is expected, its
+        // exchange is over).
+        public void pauseEMVListen()
+        {
+            emvListenHeld = true;
+        }
+
+        public void resumeEMVListen()
+        {
+            emvListenHeld = false;
+        }
+
+        // An EMV callback frame goes to the application as it is.
+        public void parserEMVCallback(byte[] frame)
+        {
+            IDT_Device.sendCallback(DeviceState.kDeviceStateIdle, frame, null, null, RETURN_CODE.SUCCESS);
+        }
+    }
+}
