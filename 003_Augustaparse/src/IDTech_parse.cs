@@ -628,6 +628,7 @@ namespace Augusta_parse
                 }
                 else
                 {
+                    byte frameStatus = resData[5];
                     byte[] msrBytes = new byte[resData.Length - 10];
                     Array.Copy(resData, 7, msrBytes, 0, msrBytes.Length);
                     resData = new byte[msrBytes.Length];
@@ -643,7 +644,7 @@ namespace Augusta_parse
                     }
 
                     cData.emv_resultCode = EMV_RESULT_CODE.EMV_RESULT_CODE_FALLBACK;
-                    if (resData[5] == 0x011) cData.emv_resultCode = EMV_RESULT_CODE.EMV_RESULT_CODE_MSR_SUCCESS;
+                    if (frameStatus == 0x11) cData.emv_resultCode = EMV_RESULT_CODE.EMV_RESULT_CODE_MSR_SUCCESS;
                     cData.Event = EVENT_TRANSACTION_DATA_Types.EMV_CARD_DATA_RESULT;
 
 
@@ -691,6 +692,7 @@ namespace Augusta_parse
                         Task.Factory.StartNew(() => IDT_Device.sharedController.device_listenForCardRemoval());
                         IDT_Device.sendCallback(DeviceState.kDeviceStateEMVCancelled, null, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
                         IDT_Device.sharedController.emv_cancelTransaction();
+                        return;
                     }
 
                     if (IDT_Device.cardSwiped)
@@ -1112,7 +1114,7 @@ namespace Augusta_parse
                                 if (resData[4] > 0)
                                 {
                                     cData.emv_hasAdvise = (resData[4] & 0x01) == 0x01;
-                                    cData.emv_hasReversal = (resData[5] & 0x02) == 0x02;
+                                    cData.emv_hasReversal = (resData[4] & 0x02) == 0x02;
                                 }
                             }
                             else
