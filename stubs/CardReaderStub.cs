@@ -1,8 +1,8 @@
 // STAND-IN for the USB card reader, which these machines lack. It is not an emulator: it holds no
 // EMV logic and no stored settings. It answers each command payload with the reply scripted for the
 // longest matching command prefix, then sends the payloads scripted after that reply as unsolicited
-// frames (transaction results, swipes), which reach the SDK's listener. Everything it sends is
-// framed in the NGA layout.
+// frames (transaction results, swipes), which reach the SDK's listener. It answers in kind: a command
+// framed in the NGA layout gets a framed reply, raw bytes a raw one; unsolicited data is framed.
 //
 // The script is the file named by the environment variable IDT_READER_SCRIPT, or text given to
 // load(). One line per command prefix, hex with spaces allowed, '#' starts a comment:
@@ -73,12 +73,13 @@ namespace IDTechSDK
         }
 
         /// <summary>
-        /// Takes what the host wrote (a framed payload, or raw bytes) and returns the framed reply, or
-        /// null for none.
+        /// Takes what the host wrote (a framed payload, or raw bytes) and returns the reply in the same
+        /// form, or null for none.
         /// </summary>
         public byte[] exchange(byte[] written)
         {
-            byte[] command = IDT_Device.IsEligible(written) ? Common.subBytes(written, 3, written.Length - 6) : written;
+            bool framed = IDT_Device.IsEligible(written);
+            byte[] command = framed ? Common.subBytes(written, 3, written.Length - 6) : written;
             lock (received)
                 received.Add(command);
 
@@ -102,7 +103,9 @@ namespace IDTechSDK
                     }
                 });
             }
-            return match.reply == null ? null : IDTechComm.frame(match.reply);
+            if (match.reply == null)
+                return null;
+            return framed ? IDTechComm.frame(match.reply) : match.reply;
         }
     }
 }

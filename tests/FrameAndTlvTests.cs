@@ -14,9 +14,11 @@ namespace Tests
         {
             script("7246 => 06 4B 33");
             byte[] response = null;
-            Assert.Equal(RETURN_CODE.SUCCESS, IDTech_device.device_sendDataCommand("72460802", false, ref response));
+            // 72 ^ 46 ^ 08 ^ 02 = 3E, 72 + 46 + 08 + 02 = C2
+            Assert.Equal(RETURN_CODE.SUCCESS, IDTech_device.device_sendDataCommand("02040072460802" + "3EC2" + "03", false, ref response));
             // 06 ^ 4B ^ 33 = 7E, 06 + 4B + 33 = 84
             Assert.Equal(hex("02 0300 064B33 7E 84 03"), response);
+            Assert.Equal(new[] { "72460802" }, received());
         }
 
         [Fact]
@@ -24,7 +26,7 @@ namespace Tests
         {
             script("7246 => 06" + new string('0', 598));
             byte[] response = null;
-            IDTech_device.device_sendDataCommand("72460802", false, ref response);
+            IDTech_device.device_sendDataCommand("02040072460802" + "3EC2" + "03", false, ref response);
             Assert.Equal(hex("022C0106"), response.Take(4).ToArray());
             Assert.Equal(hex("060603"), response.Skip(303).ToArray());
         }

@@ -847,6 +847,9 @@ namespace Augusta_KB_device
             return result;
         }
 
+        // Base address of the key-injection service; the environment variable IDT_RKI_URL overrides it.
+        public static string rkiServiceURL = Environment.GetEnvironmentVariable("IDT_RKI_URL") ?? "https://rki.idtechproducts.com:8443/RKS_WebService/rest/rki/";
+
         static string postURL(string url)
         {
             string result = "";
@@ -879,7 +882,7 @@ namespace Augusta_KB_device
 
             // The serial number and firmware version from the device go into the authorize
             // request. The JSON reply carries the first device command.
-            string firstURL = "https://rki.idtechproducts.com:8443/RKS_WebService/rest/rki/authorize/" + serialNumber + "/" + firmwareVersion;
+            string firstURL = rkiServiceURL + "authorize/" + serialNumber + "/" + firmwareVersion;
             string firstResponse = postURL(firstURL);
             Debug.WriteLine(firstURL);
             Debug.WriteLine(firstResponse);
@@ -903,7 +906,7 @@ namespace Augusta_KB_device
 
             // Every later step sends the previous device reply as hex. Steps two and three also
             // include the serial number again.
-            string secondURL = "https://rki.idtechproducts.com:8443/RKS_WebService/rest/rki/step1/" + hostData1;
+            string secondURL = rkiServiceURL + "step1/" + hostData1;
             string secondResponse = postURL(secondURL);
             Debug.WriteLine(secondURL);
             Debug.WriteLine(secondResponse);
@@ -920,7 +923,7 @@ namespace Augusta_KB_device
    
             string deviceData1 = Common.getHexStringFromBytes(IDTechComm._lastResponse);
 
-            string thirdURL = "https://rki.idtechproducts.com:8443/RKS_WebService/rest/rki/step2/" + serialNumber + "/" + deviceData1;
+            string thirdURL = rkiServiceURL + "step2/" + serialNumber + "/" + deviceData1;
             string thirdResponse = postURL(thirdURL);
             Debug.WriteLine(thirdURL);
             Debug.WriteLine(thirdResponse);
@@ -937,7 +940,7 @@ namespace Augusta_KB_device
    
             string deviceData2 = Common.getHexStringFromBytes(IDTechComm._lastResponse);
 
-            string fourthURL = "https://rki.idtechproducts.com:8443/RKS_WebService/rest/rki/step3/" + serialNumber + "/" + deviceData2;
+            string fourthURL = rkiServiceURL + "step3/" + serialNumber + "/" + deviceData2;
             string fourthResponse = postURL(fourthURL);
             Debug.WriteLine(fourthURL);
             Debug.WriteLine(fourthResponse);
@@ -1744,9 +1747,9 @@ namespace Augusta_KB_device
             {
                 if (temp.Length == 3 && temp[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(temp[1] << 8) + temp[2];
-                else if (temp[3] != IDTechComm.ACK)
+                else if (temp.Length < 4 || temp[3] != IDTechComm.ACK)
                 {
-                    if ((temp.Length == 3 || temp.Length == 6) && temp[3] == IDTechComm.NAK)
+                    if (temp.Length == 6 && temp[3] == IDTechComm.NAK)
                         return (RETURN_CODE)(temp[4] << 8) + temp[5];
                     else if (temp.Length == 2 && temp[0] == IDTechComm.NAK)
                         return RETURN_CODE.NO_BUFFER_ERROR_EMV + temp[1];
