@@ -29,6 +29,11 @@ namespace IDTechSDK
         static readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
         static volatile bool listenHeld, emvListenHeld;
 
+        /// <summary>
+        /// Reports each frame written to the reader (sent: true) and each frame the reader sent (false).
+        /// </summary>
+        public static event Action<byte[], bool> monitor;
+
         public bool processingEMV;
         public bool isAlternate;
         public bool burstMode;
@@ -49,6 +54,7 @@ namespace IDTechSDK
                     Thread.Sleep(10);
                 try
                 {
+                    report(frame, false);
                     IDTech_parse.processReceivedData(IDT_Device._deviceType, frame);
                 }
                 catch (Exception ex)
@@ -56,6 +62,13 @@ namespace IDTechSDK
                     Debug.WriteLine("listener: " + ex);
                 }
             }
+        }
+
+        static void report(byte[] frame, bool sent)
+        {
+            Action<byte[], bool> watcher = monitor;
+            if (watcher != null)
+                watcher(frame, sent);
         }
 
         // NGA frame: 02, payload length (low, high), payload, LRC (XOR), checksum (sum), 03
@@ -84,7 +97,11 @@ namespace IDTechSDK
             byte[] reply;
             lock (exchange)
             {
-                reply = reader.exchange(calcLRC ? frame(cmd) : cmd);
+                byte[] written = calcLRC ? frame(cmd) : cmd;
+                report(written, true);
+                reply = reader.exchange(written);
+                if (reply != null)
+                    report(reply, false);
             }
             // a reply, or none where none was expected, ends a hold from pauseEMVListen
             if (reply != null || expectNoResponse || continueWhenNoResponse)

@@ -31,6 +31,19 @@ namespace Tests
             Assert.Equal(hex("060603"), response.Skip(303).ToArray());
         }
 
+        [Fact]
+        public void MonitorReportsTheFramesWrittenAndReceived()
+        {
+            script("72460802 => 06 4B33");
+            List<string> frames = new List<string>();
+            System.Action<byte[], bool> watch = (frame, sent) => frames.Add((sent ? "OUT " : "IN ") + Common.getHexStringFromBytes(frame));
+            IDTechComm.monitor += watch;
+            string version = null;
+            Augusta_emv.IDTech_emv.emv_getEMVKernelVersion(ref version);
+            IDTechComm.monitor -= watch;
+            Assert.Equal(new[] { "OUT 020400724608023ec203", "IN 020300064b337e8403" }, frames);
+        }
+
         [Theory]
         [InlineData("02 0300 064B33 7E 84 03", true)]
         [InlineData("02 0300 064B33 7F 84 03", false)]

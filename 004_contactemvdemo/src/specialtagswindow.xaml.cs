@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -21,6 +22,7 @@ namespace contact_emv_demo
         public SpecialTagsWindow()
         {
             InitializeComponent();
+            DataContext = Application.Current.Windows.OfType<MainWindow>().First().DataContext;
         }
 
         /// <summary>
@@ -31,6 +33,8 @@ namespace contact_emv_demo
         {
             getMainViewModel();
             _mainViewModel.isOpenSpecialTagsWindow = true;
+            if (_mainViewModel.lastTVR != null)
+                tab95.Content = Renderers.renderTVR(_mainViewModel.lastTVR);
         }
 
         private void Window_Closed(object sender, EventArgs e)
