@@ -21,7 +21,8 @@ namespace IDTechSDK
         public static byte[] _lastResponse;
         public static bool inRKI;
 
-        // Transport settings the parts pass on for the transaction in progress.
+        // Transport settings the parts pass on for the transaction in progress. The stand-in reader
+        // answers at once, so nothing here waits on them; the no-reply ones end a listener hold.
         static int listenTimeout;
         static bool additionalData, expectNoResponse, continueWhenNoResponse;
 

@@ -77,6 +77,8 @@ namespace contact_emv_demo
 
         void onReaderTraffic(byte[] frame, bool sent)
         {
+            if (!IDT_Device.IsEligible(frame))
+                return;
             string line = DateTime.Now.ToString("HH:mm:ss.fff") + (sent ? " OUT: " : " IN: ") + Common.getHexStringFromBytes(frame);
             onUIThread(() =>
             {

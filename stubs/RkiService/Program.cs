@@ -1,3 +1,4 @@
+// Starts the key-injection service stand-in (RkiServiceStub.cs) until Enter is pressed.
 using System;
 using RkiService;
 
