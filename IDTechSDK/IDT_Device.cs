@@ -1,3 +1,4 @@
+using System.Linq;
 using Augusta_emv;
 using Augusta_KB_device;
 
@@ -67,7 +68,6 @@ namespace IDTechSDK
         public static void resetSDKStatus()
         {
             Profile.getComm(_deviceType, _connectionType).processingEMV = false;
-            IDTechComm.cancelWaitForAdditionalData();
         }
 
         /// <summary>
@@ -76,17 +76,9 @@ namespace IDTechSDK
         /// </summary>
         public static bool IsEligible(byte[] frame)
         {
-            if (frame == null || frame.Length < 6 || frame[0] != 0x02 || frame[frame.Length - 1] != 0x03)
+            if (frame == null || frame.Length < 6 || frame[1] + (frame[2] << 8) != frame.Length - 6)
                 return false;
-            if (frame[1] + (frame[2] << 8) != frame.Length - 6)
-                return false;
-            byte lrc = 0, sum = 0;
-            for (int i = 3; i < frame.Length - 3; i++)
-            {
-                lrc ^= frame[i];
-                sum += frame[i];
-            }
-            return lrc == frame[frame.Length - 3] && sum == frame[frame.Length - 2];
+            return frame.SequenceEqual(IDTechComm.frame(Common.subBytes(frame, 3, frame.Length - 6)));
         }
 
         #region Controller: the parts' own methods

@@ -21,10 +21,8 @@ namespace IDTechSDK
         public static byte[] _lastResponse;
         public static bool inRKI;
 
-        // Transport settings the parts pass on for the transaction in progress. The stand-in reader
-        // answers at once, so nothing here waits on them; the no-reply ones end a listener hold.
-        static int listenTimeout;
-        static bool additionalData, expectNoResponse, continueWhenNoResponse;
+        // Set by the parts when the next command may get no reply: its exchange then ends a listener hold.
+        static bool noReplyExpected;
 
         static readonly object exchange = new object();
         static readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
@@ -89,6 +87,12 @@ namespace IDTechSDK
             return framed;
         }
 
+        // The payload of an intact NGA frame, or null.
+        internal static byte[] payload(byte[] framed)
+        {
+            return IDT_Device.IsEligible(framed) ? Common.subBytes(framed, 3, framed.Length - 6) : null;
+        }
+
         /// <summary>
         /// With calcLRC the payload is framed and the reply's payload comes back; without, both go
         /// as they are. No reply gives {0x00} and TIMEOUT_ERROR.
@@ -105,10 +109,9 @@ namespace IDTechSDK
                     report(reply, false);
             }
             // a reply, or none where none was expected, ends a hold from pauseEMVListen
-            if (reply != null || expectNoResponse || continueWhenNoResponse)
+            if (reply != null || noReplyExpected)
                 emvListenHeld = false;
-            expectNoResponse = false;
-            continueWhenNoResponse = false;
+            noReplyExpected = false;
 
             RETURN_CODE status = RETURN_CODE.SUCCESS;
             if (reply == null)
@@ -118,9 +121,8 @@ namespace IDTechSDK
             }
             else if (calcLRC)
             {
-                if (IDT_Device.IsEligible(reply))
-                    reply = Common.subBytes(reply, 3, reply.Length - 6);
-                else
+                reply = payload(reply);
+                if (reply == null)
                 {
                     reply = new byte[] { 0x00 };
                     status = RETURN_CODE.BAD_RESPONSE;
@@ -131,9 +133,9 @@ namespace IDTechSDK
             return status;
         }
 
+        // The stand-in reader answers at once, so the transport waits on no timeout and no additional data.
         public static void setListenTimeout(int milliseconds)
         {
-            listenTimeout = milliseconds;
         }
 
         // Drops what the reader sent for the transaction that is being cancelled.
@@ -141,27 +143,24 @@ namespace IDTechSDK
         {
             byte[] frame;
             while (received.TryTake(out frame)) { }
-            additionalData = false;
         }
 
         public static void waitForAdditionalData(bool wait)
         {
-            additionalData = wait;
         }
 
         public static void cancelWaitForAdditionalData()
         {
-            additionalData = false;
         }
 
         public static void noResponse()
         {
-            expectNoResponse = true;
+            noReplyExpected = true;
         }
 
         public static void emvCallbackContinueWhenNoResponse()
         {
-            continueWhenNoResponse = true;
+            noReplyExpected = true;
         }
 
         internal static void holdListener(bool hold)

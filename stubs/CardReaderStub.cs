@@ -78,8 +78,9 @@ namespace IDTechSDK
         /// </summary>
         public byte[] exchange(byte[] written)
         {
-            bool framed = IDT_Device.IsEligible(written);
-            byte[] command = framed ? Common.subBytes(written, 3, written.Length - 6) : written;
+            byte[] unframed = IDTechComm.payload(written);
+            bool framed = unframed != null;
+            byte[] command = unframed ?? written;
             lock (received)
                 received.Add(command);
 
