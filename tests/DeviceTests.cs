@@ -69,12 +69,12 @@ namespace Tests
         }
 
         [Fact]
-        public void FirmwareVersionIsTheWholeReplyAsAscii()
+        public void FirmwareVersionIsTheAsciiAfterTheAck()
         {
             script("5222 => 06 56312E30");
             string version = null;
             Assert.Equal(RETURN_CODE.SUCCESS, IDTech_device.device_getFirmwareVersion(ref version));
-            Assert.Equal("\u0006V1.0", version);
+            Assert.Equal("V1.0", version);
             Assert.Equal(new[] { "5222" }, received());
         }
 

@@ -120,10 +120,10 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            // Any reply longer than one byte is taken whole as ASCII, ACK byte included.
+            // In any reply longer than one byte, the text after the ACK byte is the ASCII version.
             if (response.Length > 1)
             {
-                version = Encoding.ASCII.GetString(response);
+                version = Encoding.ASCII.GetString(response, 1, response.Length - 1);
             }
             else
             {
