@@ -113,6 +113,18 @@ namespace Tests
         }
 
         [Fact]
+        public void RefusedCancelLeavesTheNextTransactionsResultToTheCallback()
+        {
+            script(@"
+                724606 => 15 00 12
+                72460501 => 06 | " + result("0000", "9F270140"));
+
+            Assert.Equal((RETURN_CODE)0x12, IDTech_emv.emv_cancelTransaction());
+            Assert.Equal(RETURN_CODE.SUCCESS, IDTech_emv.emv_startTransaction(5, 0, 2, 0, 30, null, false));
+            Assert.Equal(EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED_OFFLINE, next().data.emv_resultCode);
+        }
+
+        [Fact]
         public void RetrieveTransactionResultSendsTheTagListAndReadsTheTags()
         {
             script("72460701 => 06 9F0206000000001250 9F2701 80");

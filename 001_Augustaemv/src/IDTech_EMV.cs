@@ -1490,13 +1490,15 @@ namespace Augusta_emv
             }
             else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
             {
-                // NAK replies return their two-byte status without calling resumeListen, unlike
-                // the send-failure and bad-response paths.
+                // NAK replies resume listening and return their two-byte status, as the
+                // send-failure and bad-response paths do.
+                Profile.resumeListen();
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
             else if (received.Length == 2 && received[0] == 0x15)
             {
                 // KID Not Injected in Client
+                Profile.resumeListen();
                 return (RETURN_CODE)(0xBB00 + received[1]);
             }
             else
