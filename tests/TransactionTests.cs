@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Augusta_emv;
@@ -122,6 +123,24 @@ namespace Tests
             Assert.Equal((RETURN_CODE)0x12, IDTech_emv.emv_cancelTransaction());
             Assert.Equal(RETURN_CODE.SUCCESS, IDTech_emv.emv_startTransaction(5, 0, 2, 0, 30, null, false));
             Assert.Equal(EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED_OFFLINE, next().data.emv_resultCode);
+        }
+
+        [Fact]
+        public void AmountsUnderADecimalCommaCultureKeepTheirFraction()
+        {
+            script("72460501 => 06");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(RETURN_CODE.SUCCESS, IDTech_emv.emv_startTransaction(12.5, 0.25, 2, 0, 30, null, false));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains("9F0206000000001250", sent("72460501"));
+            Assert.Contains("9F0306000000000025", sent("72460501"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading.Tasks;
 
 using IDTechSDK;
@@ -1563,10 +1564,9 @@ namespace Augusta_emv
             // minor units, for example amount 12.5 with exponent 2 gives "000000001250".
             if (!dict.TryGetValue("9F02", out temp))
             {
-                // The split relies on ToString() using '.' as the decimal separator. Under a
-                // culture that uses ',' there is only one part, so the fraction digits stay inside
-                // the integer part.
-                string s = amount.ToString();
+                // The amount is written with the invariant culture, so the split finds '.' as the
+                // decimal separator whatever the current culture is.
+                string s = amount.ToString(CultureInfo.InvariantCulture);
                 string[] sArray = s.Split(sep);
                 char[] dot = new char[0];
 
@@ -1612,7 +1612,7 @@ namespace Augusta_emv
             {
                 // Tag 9F03 (other amount) uses the same 12-digit layout as 9F02 and the same
                 // exponent. For example, amtOther 0 with exponent 2 gives "000000000000".
-                string s = amtOther.ToString();
+                string s = amtOther.ToString(CultureInfo.InvariantCulture);
                 string[] sArray = s.Split(sep);
                 char[] dot = new char[0];
 
