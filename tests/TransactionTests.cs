@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Augusta_emv;
+using Augusta_KB_device;
 using Augusta_parse;
 using IDTechSDK;
 using Xunit;
@@ -121,6 +122,16 @@ namespace Tests
                 72460501 => 06 | " + result("0000", "9F270140"));
 
             Assert.Equal((RETURN_CODE)0x12, IDTech_emv.emv_cancelTransaction());
+            Assert.Equal(RETURN_CODE.SUCCESS, IDTech_emv.emv_startTransaction(5, 0, 2, 0, 30, null, false));
+            Assert.Equal(EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED_OFFLINE, next().data.emv_resultCode);
+        }
+
+        [Fact]
+        public void ContactlessCancelLeavesTheNextTransactionsResultToTheCallback()
+        {
+            script("72460501 => 06 | " + result("0000", "9F270140"));
+
+            Assert.Equal(RETURN_CODE.UNKNOWN_TX_ERROR, IDTech_device.ctls_cancelTransaction());
             Assert.Equal(RETURN_CODE.SUCCESS, IDTech_emv.emv_startTransaction(5, 0, 2, 0, 30, null, false));
             Assert.Equal(EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED_OFFLINE, next().data.emv_resultCode);
         }

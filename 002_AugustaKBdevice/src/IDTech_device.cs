@@ -854,8 +854,8 @@ namespace Augusta_KB_device
         {
             string result = "";
 
-            WebClient client = new WebClient();
-            result = client.DownloadString(url);
+            using (WebClient client = new WebClient())
+                result = client.DownloadString(url);
 
             return result;
         }
@@ -1278,7 +1278,7 @@ namespace Augusta_KB_device
                 return Common.getIDGError(response[9], response[11]);
 
             bool done = false;
-            if (offset > 0)
+            if (file.Length > 0)
             {
                 do
                 {
@@ -1863,14 +1863,19 @@ namespace Augusta_KB_device
 
             RETURN_CODE result = RETURN_CODE.SUCCESS;
 
+            // Each early return resumes the listener paused above, as the accepted cancel does.
             if (command.Length < 2)
+            {
+                Profile.resumeListen();
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
+            }
 
             result = IDTechComm.sendCommand(command, ref response, lrc, 500);
 
             if (response.Length > 11 && response[11] != 0x00)
             {
                 IDTechComm.cancelWaitForAdditionalData();
+                Profile.resumeListen();
                 return Common.getIDGError(response[9], response[11]);
             }
 
