@@ -531,7 +531,7 @@ namespace Augusta_parse
                     return;
                 }
 
-                if (resData[0] != 0x02 && resData[resData.Length - 1] != 0x03)
+                if (resData[0] != 0x02 || resData[resData.Length - 1] != 0x03)
                     return;
 
                 //	V8
