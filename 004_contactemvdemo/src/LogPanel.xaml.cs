@@ -32,11 +32,16 @@ namespace contact_emv_demo
         }
 
         /// <summary>
-        /// Subscribed on every Loaded event; reloading the control adds another handler.
+        /// Subscribed on every Loaded event and removed on Unloaded, so a reloaded control has one handler.
         /// </summary>
         private void watchForMainViewModelPropertyChanges()
         {
             _mainViewModel.PropertyChanged += _mainViewModel_PropertyChanged;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            _mainViewModel.PropertyChanged -= _mainViewModel_PropertyChanged;
         }
 
         private void _mainViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

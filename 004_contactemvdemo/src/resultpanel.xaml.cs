@@ -51,9 +51,14 @@ namespace contact_emv_demo
         // is the shared public variable used to control the flow document wiith the result area
         private void watchForMainViewModelPropertyChanges()
         {
-            // The handler is never removed, so the view model holds this control for as long as it
-            // lives.
+            // The handler is removed on Unloaded, so a reloaded control has one handler and the view
+            // model does not hold an unloaded one.
             _mainViewModel.PropertyChanged += _mainViewModel_PropertyChanged;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            _mainViewModel.PropertyChanged -= _mainViewModel_PropertyChanged;
         }
 
         // Property change events mostly used to watch for the ResultMarkup variable's changes.
