@@ -72,7 +72,7 @@ namespace contact_emv_demo
             else
                 summary = "";
 
-            logModel.sumamry = summary;
+            logModel.summary = summary;
 
             return logModel;
         }

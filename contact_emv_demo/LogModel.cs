@@ -7,7 +7,7 @@ namespace contact_emv_demo
         /// <summary>
         /// Summary of the packet; empty when neither slot holds a command or response.
         /// </summary>
-        public string sumamry { get; set; }
+        public string summary { get; set; }
         public string timestamp { get; set; }
         public List<DataStreamModel> dataStream { get; set; }
     }

@@ -279,7 +279,7 @@ namespace contact_emv_demo
             formattedLog.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.5, GridUnitType.Star) });
 
             Span logData = new Span();
-            logData.Inlines.Add(generateFormattedTimestamp(log.timestamp, log.sumamry));
+            logData.Inlines.Add(generateFormattedTimestamp(log.timestamp, log.summary));
             logData.Inlines.Add(new Run(" "));
 
             foreach (DataStreamModel data in log.dataStream)
@@ -292,7 +292,7 @@ namespace contact_emv_demo
             Grid.SetColumn(logDataRTB, 0);
             formattedLog.Children.Add(logDataRTB);
 
-            RichTextBox summaryRTB = new RichTextBox(new FlowDocument(new Paragraph(new Run(log.sumamry)))) { BorderThickness = new Thickness(0) };
+            RichTextBox summaryRTB = new RichTextBox(new FlowDocument(new Paragraph(new Run(log.summary)))) { BorderThickness = new Thickness(0) };
             Grid.SetColumn(summaryRTB, 1);
             formattedLog.Children.Add(summaryRTB);
 

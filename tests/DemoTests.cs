@@ -22,7 +22,7 @@ namespace Tests
         {
             LogModel log = interpret("12:34:56.789 IN: 02010006060603");
             Assert.Equal("12:34:56.789 IN:", log.timestamp);
-            Assert.Equal("ACK", log.sumamry);
+            Assert.Equal("ACK", log.summary);
             Assert.Equal(new[] { T.STX, T.DATA_LENGTH, T.RESPONSE, T.LRC, T.CHECKSUM, T.ETX }, log.dataStream.Select(d => d.type));
         }
 
@@ -31,7 +31,7 @@ namespace Tests
         {
             LogModel log = interpret("12:34:56.789 OUT: 02070072460501001e1e30fa03");
             Assert.Equal("12:34:56.789 OUT:", log.timestamp);
-            Assert.Equal("Start Transaction", log.sumamry);
+            Assert.Equal("Start Transaction", log.summary);
             Assert.Equal(new[] { "02", "07 00", "72 46 05 01", "00 1E 1E", "30", "FA", "03" }, log.dataStream.Select(d => d.value));
             Assert.Equal(new[] { T.STX, T.DATA_LENGTH, T.COMMAND, T.DATA, T.LRC, T.CHECKSUM, T.ETX }, log.dataStream.Select(d => d.type));
         }
@@ -41,7 +41,7 @@ namespace Tests
         {
             // mode DATA, no key input, language "EN", predefined message 0B
             LogModel log = interpret("12:34:56.789 IN: 0210004972010B000300000200454E0000810BB1EB03");
-            Assert.Equal("EMV_CALLBACK_TYPE_LCD (\"INSERT CARD\")", log.sumamry);
+            Assert.Equal("EMV_CALLBACK_TYPE_LCD (\"INSERT CARD\")", log.summary);
             Assert.Equal(T.COMMAND, log.dataStream[2].type);
             Assert.Equal("49 72 01", log.dataStream[2].value);
             Assert.Equal("LCD Display Control", log.dataStream[2].context);
