@@ -127,7 +127,7 @@ namespace Augusta_KB_device
             }
             else
             {
-                if (response[0] != (byte)0x06 || response.Length < 2)
+                if (response[0] != IDTechComm.ACK || response.Length < 2)
                 {
                     return RETURN_CODE.NULL_DATA_ERROR;
                 }
@@ -440,7 +440,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (data[0] != (Byte)0x06 || data.Length < 2)
+            if (data[0] != IDTechComm.ACK || data.Length < 2)
             {
                 if ((data.Length == 3 || data.Length == 6) && data[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(data[1] << 8) + data[2];
@@ -649,7 +649,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response[0] != (byte)0x06 || response.Length < 2)
+            if (response[0] != IDTechComm.ACK || response.Length < 2)
             {
                 if ((response.Length == 3 || response.Length == 6) && response[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(response[1] << 8) + response[2];
@@ -681,7 +681,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response[0] != (byte)0x06 || response.Length < 2)
+            if (response[0] != IDTechComm.ACK || response.Length < 2)
             {
                 if ((response.Length == 3 || response.Length == 6) && response[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(response[1] << 8) + response[2];
@@ -828,7 +828,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response[0] != (byte)0x06 || response.Length < 2)
+            if (response[0] != IDTechComm.ACK || response.Length < 2)
             {
                 if ((response.Length == 3 || response.Length == 6) && response[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(response[1] << 8) + response[2];
@@ -963,7 +963,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response[0] != (byte)0x06 || response.Length < 12)
+            if (response[0] != IDTechComm.ACK || response.Length < 12)
             {
                 if ((response.Length == 3 || response.Length == 6) && response[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(response[1] << 8) + response[2];
@@ -990,7 +990,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response[0] != (byte)0x06 || response.Length < 2)
+            if (response[0] != IDTechComm.ACK || response.Length < 2)
             {
                 if ((response.Length == 3 || response.Length == 6) && response[0] == IDTechComm.NAK)
                     return (RETURN_CODE)(response[1] << 8) + response[2];

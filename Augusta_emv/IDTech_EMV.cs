@@ -55,7 +55,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // Byte 7 gives the ID length and the ID starts at byte 9. The reply must therefore
                 // be at least 9 plus that length.
@@ -66,7 +66,7 @@ namespace Augusta_emv
 
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -105,7 +105,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 int length = 0; 
                 // length is 0, so the check value is every byte after the status byte,
@@ -120,7 +120,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -158,7 +158,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 int length = 0;
                 // This copies all bytes after the status byte, the same as the kernel check value.
@@ -172,7 +172,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -210,7 +210,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 byte[] kv = new byte[received.Length - 1];
 
@@ -222,7 +222,7 @@ namespace Augusta_emv
                 
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -275,11 +275,11 @@ namespace Augusta_emv
 
             // Only the first byte is checked for ACK, so any reply starting 0x06 counts as
             // success.
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -326,11 +326,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -378,11 +378,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -422,11 +422,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -465,11 +465,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -508,11 +508,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -551,11 +551,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -599,7 +599,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // Byte 1 is the number of AIDs. Entries start at byte 3, each with a two-byte
                 // length (only the low byte is read) followed by that many AID bytes.
@@ -620,7 +620,7 @@ namespace Augusta_emv
                 }
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -673,7 +673,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 byte[] tlvArray = null;
 
@@ -692,7 +692,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -756,11 +756,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -805,11 +805,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -847,7 +847,7 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // Byte 7 is read as an ASCII digit and converted by subtracting 48, so '3' (0x33)
                 // gives 3.
@@ -855,7 +855,7 @@ namespace Augusta_emv
                 
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -903,11 +903,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -945,11 +945,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1003,11 +1003,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1053,11 +1053,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1108,11 +1108,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1166,7 +1166,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // The first 3 bytes are skipped, which is the status byte plus two more header
                 // bytes. A reply shorter than 3 bytes makes this size negative.
@@ -1178,7 +1178,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1230,7 +1230,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // Everything after the status byte is returned as the key.
                 key = new byte[received.Length - 1];
@@ -1239,7 +1239,7 @@ namespace Augusta_emv
 
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1283,7 +1283,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // As with the application data, the first 3 reply bytes are header and are not
                 // returned.
@@ -1295,7 +1295,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1339,7 +1339,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // The 3-byte header is skipped here as well.
                 list = new byte[received.Length - 3];
@@ -1349,7 +1349,7 @@ namespace Augusta_emv
 
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1393,7 +1393,7 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06 && received.Length >= 2)
+            if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
                 // The 3-byte header is skipped here too.
                 tlv = new byte[received.Length - 3];
@@ -1404,7 +1404,7 @@ namespace Augusta_emv
                 return status;
 
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1462,7 +1462,7 @@ namespace Augusta_emv
             }
             Debug.WriteLine("emv_cancelTransaction 7");
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 // The ICC LED is switched off only if a start left it on. bypassCheck is set
                 // before the LED call, and the 200 ms pause separates the LED command from the
@@ -1489,18 +1489,18 @@ namespace Augusta_emv
                 Common.pause(200);
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 // NAK replies resume listening and return their two-byte status, as the
                 // send-failure and bad-response paths do.
                 Profile.resumeListen();
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
-            else if (received.Length == 2 && received[0] == 0x15)
+            else if (received.Length == 2 && received[0] == IDTechComm.NAK)
             {
                 // KID Not Injected in Client
                 Profile.resumeListen();
-                return (RETURN_CODE)(0xBB00 + received[1]);
+                return RETURN_CODE.NO_BUFFER_ERROR_EMV + received[1];
             }
             else
             {
@@ -1690,9 +1690,9 @@ namespace Augusta_emv
                 byte[] reFM2 = null;
                 //check if supports data key
                 status = IDT_Device.sharedController.device_getKeyStatus(ref reFM2);
-                // A status of 0 with a reply is needed before byte 3 is inspected. Otherwise
+                // A SUCCESS status with a reply is needed before byte 3 is inspected. Otherwise
                 // isCheckDataKeyExist keeps its previous value.
-                if (status == 0 && reFM2 != null)
+                if (status == RETURN_CODE.SUCCESS && reFM2 != null)
                 {
                     // Only 0x01 at index 3 counts as the data key being present. 0xFF and any
                     // other value are both treated as absent.
@@ -1714,9 +1714,9 @@ namespace Augusta_emv
                 bool encryptAll = false;
                 bool encryptionControl = false;
 
-                // isMSREncryptionEnabled is updated only when the query returns 0. On failure it
+                // isMSREncryptionEnabled is updated only when the query returns SUCCESS. On failure it
                 // keeps its previous value.
-                if(IDT_Device.sharedController.config_getEncryptionControl(ref encryptAll, ref encryptionControl) == 0)
+                if(IDT_Device.sharedController.config_getEncryptionControl(ref encryptAll, ref encryptionControl) == RETURN_CODE.SUCCESS)
                 {
                     IDT_Device.isMSREncryptionEnabled = encryptAll;
                 }
@@ -1768,7 +1768,7 @@ namespace Augusta_emv
 
             // ACK means the transaction is running and results arrive through callbacks, so
             // emvEvent stays set and processingEMV stays raised.
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 IDT_Device.emvEvent = true;
                 return status;
@@ -1783,14 +1783,14 @@ namespace Augusta_emv
 
             // NAK replies of 3, 6 or 7 bytes carry a two-byte big-endian status in bytes 1-2, so
             // 0x12 0x34 returns code 0x1234.
-            if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
-            else if (received.Length == 2 && received[0] == 0x15)
+            else if (received.Length == 2 && received[0] == IDTechComm.NAK)
             {
                 // KID Not Injected in Client
-                return (RETURN_CODE)(0xBB00 + received[1]);
+                return RETURN_CODE.NO_BUFFER_ERROR_EMV + received[1];
             }
             else
             {
@@ -1844,11 +1844,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1916,11 +1916,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -1960,11 +1960,11 @@ namespace Augusta_emv
             if (status != RETURN_CODE.SUCCESS)
                 return status;
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }
@@ -2042,12 +2042,12 @@ namespace Augusta_emv
                 return status;
             }
 
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 IDT_Device.emvEvent = true;
                 return status;
             }
-            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            else if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 // An error callback is sent and the transaction cancelled before the status is
                 // returned. emv_cancelTransaction itself pauses and resumes listening.
@@ -2147,7 +2147,7 @@ namespace Augusta_emv
             }
 
             
-            if (received[0] == 0x06)
+            if (received[0] == IDTechComm.ACK)
             {
                 // An ACK leaves emvEvent set so the completion outcome arrives through callbacks.
                 IDT_Device.emvEvent = true;
@@ -2159,7 +2159,7 @@ namespace Augusta_emv
                 Task.Factory.StartNew(() => IDT_Device.sharedController.device_listenForCardRemoval());
             }
 
-            if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == 0x15)
+            if ((received.Length == 3 || received.Length == 6 || received.Length == 7) && received[0] == IDTechComm.NAK)
             {
                 return (RETURN_CODE)((received[1] << 8) + received[2]);
             }

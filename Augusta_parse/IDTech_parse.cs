@@ -441,7 +441,7 @@ namespace Augusta_parse
                         Debug.WriteLine("Received error data");
                         return;
                     }
-                    else if (resData.Length > 3 && resData[0] == 0x06 && resData[1] == 0x02)
+                    else if (resData.Length > 3 && resData[0] == IDTechComm.ACK && resData[1] == 0x02)
                     {
                         int packetLength = resData[2]*256+resData[3];
 
@@ -681,7 +681,7 @@ namespace Augusta_parse
                 }
 
                 //  cancel response
-                if ((resData.Length == 1 && resData[0] == 0x15) || (resData.Length == 9 && resData[3] == 0x15 && resData[5] == 0x03))
+                if ((resData.Length == 1 && resData[0] == IDTechComm.NAK) || (resData.Length == 9 && resData[3] == IDTechComm.NAK && resData[5] == 0x03))
                 {
                     if (IDT_Device._deviceType == IDT_DEVICE_Types.IDT_DEVICE_EMV_HID && IDT_Device._ledStatus > 0)
                     {
@@ -976,7 +976,7 @@ namespace Augusta_parse
                             attributeByte = resData[6];
                         }
 
-                        if (resData[3] == 0x15)
+                        if (resData[3] == IDTechComm.NAK)
                         {
                             IDT_Device.sendCallback(DeviceState.kDeviceStateInvalidCommand, null, null, null, rc);
                             IDT_Device.emvEvent = false;
@@ -1197,7 +1197,7 @@ namespace Augusta_parse
 
                         if (resData.Length == 9)
                         {
-                            if (0x15 == resData[3])
+                            if (IDTechComm.NAK == resData[3])
                             {
                                 IDT_Device.cardSwiped = false;
                                 IDT_Device.sendCallback(DeviceState.kDeviceStateInvalidCommand, null, cData, null, (RETURN_CODE)(resData[4] * 256 + resData[5]));
@@ -1207,7 +1207,7 @@ namespace Augusta_parse
                         }
                         else if (resData.Length == 3)
                         {
-                            if (0x15 == resData[0])
+                            if (IDTechComm.NAK == resData[0])
                             {
                                 IDT_Device.cardSwiped = false;
                                 IDT_Device.sendCallback(DeviceState.kDeviceStateInvalidCommand, null, cData, null, (RETURN_CODE)(resData[1] * 256 + resData[2]));
@@ -1217,7 +1217,7 @@ namespace Augusta_parse
                         }
                         else if (resData.Length == 10)
                         {
-                            if (0x15 == resData[4])
+                            if (IDTechComm.NAK == resData[4])
                             {
                                 IDT_Device.sendCallback(DeviceState.kDeviceStateInvalidCommand, null, null, null, (RETURN_CODE)(resData[5] * 256 + resData[6]));
                                 IDT_Device.resetSDKStatus();
@@ -1231,7 +1231,7 @@ namespace Augusta_parse
                                 //  UniPayII Plaintext MSR format
                                 if (!has_track2_EncryptedMSR)
                                 {
-                                    if (resData.Length > 10 && resData[3] != 0x06)	//	Kiosk impact HID user experience
+                                    if (resData.Length > 10 && resData[3] != IDTechComm.ACK)	//	Kiosk impact HID user experience
                                     {
                                         byte[] msrBytes = new byte[resData.Length - 6];
                                         Array.Copy(resData, 3, msrBytes, 0, msrBytes.Length);
