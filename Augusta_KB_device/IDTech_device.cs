@@ -145,7 +145,7 @@ namespace Augusta_KB_device
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true);
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -171,7 +171,7 @@ namespace Augusta_KB_device
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true);
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -192,7 +192,7 @@ namespace Augusta_KB_device
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true);
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -225,11 +225,11 @@ namespace Augusta_KB_device
                 lastResult = IDTechComm.sendCommand(command, ref response, true);
             }
 
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00 && response[11] != 0x23)
                 return Common.getIDGError(response[9], response[11]);
-            else if (response[12] == (Byte)0x00 && response[13] == (Byte)0x00)
+            else if (response[12] == 0x00 && response[13] == 0x00)
                 return RETURN_CODE.NO_DATA_ERROR;
 
             // The payload length is big-endian in bytes 12 and 13. Example: 0x01 0x2C gives 300
@@ -315,7 +315,7 @@ namespace Augusta_KB_device
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true);
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -363,7 +363,7 @@ namespace Augusta_KB_device
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
             RETURN_CODE result = IDTechComm.sendCommand(command, ref response, true);
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -664,7 +664,7 @@ namespace Augusta_KB_device
 
             // The update runs on a background task and this method returns straight away. Progress
             // and the final result arrive only through firmware update callbacks.
-            Task task1 = Task.Factory.StartNew(() => updateFirmware(), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
+            Task.Factory.StartNew(() => updateFirmware(), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
 
             return result;
         }
@@ -726,7 +726,6 @@ namespace Augusta_KB_device
             byte[] response = new byte[1];
             byte[] command = new byte[1];
 
-            lrc = true;
             command = Common.getByteArray("463E0300" + type.ToString("X2") + "0000");
 
             if (command.Length < 2)
@@ -1411,7 +1410,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (response.Length == 1 && response[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (response[11] != 0x00)
                 return Common.getIDGError(response[9], response[11]);
@@ -1450,7 +1449,7 @@ namespace Augusta_KB_device
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (data.Length == 1 && data[0] == (byte)0x00)
+            if (data.Length == 1 && data[0] == 0x00)
                 return RETURN_CODE.TIMEOUT_ERROR;
             else if (data[11] != 0x00)
                 return Common.getIDGError(data[9], data[11]);
@@ -1724,11 +1723,8 @@ namespace Augusta_KB_device
 
         public static RETURN_CODE device_sendDataCommand(string cmd, bool calcLRC, ref byte[] response)
         {
-            byte[] temp = new byte[1];
+            byte[] reply = new byte[1];
             byte[] command = new byte[1];
-
-            Boolean lrc = true;
-            lrc = calcLRC;
 
             if (cmd == null || cmd.Length == 0)
                 return RETURN_CODE.NULL_DATA_ERROR;
@@ -1737,7 +1733,7 @@ namespace Augusta_KB_device
             if (command.Length < 1)
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref temp, lrc);
+            RETURN_CODE result = IDTechComm.sendCommand(command, ref reply, calcLRC);
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
@@ -1745,14 +1741,14 @@ namespace Augusta_KB_device
             // 5. The reply stays only in IDTechComm._lastResponse.
             if (IDTechComm.inRKI)
             {
-                if (temp.Length == 3 && temp[0] == IDTechComm.NAK)
-                    return (RETURN_CODE)(temp[1] << 8) + temp[2];
-                else if (temp.Length < 4 || temp[3] != IDTechComm.ACK)
+                if (reply.Length == 3 && reply[0] == IDTechComm.NAK)
+                    return (RETURN_CODE)(reply[1] << 8) + reply[2];
+                else if (reply.Length < 4 || reply[3] != IDTechComm.ACK)
                 {
-                    if (temp.Length == 6 && temp[3] == IDTechComm.NAK)
-                        return (RETURN_CODE)(temp[4] << 8) + temp[5];
-                    else if (temp.Length == 2 && temp[0] == IDTechComm.NAK)
-                        return RETURN_CODE.NO_BUFFER_ERROR_EMV + temp[1];
+                    if (reply.Length == 6 && reply[3] == IDTechComm.NAK)
+                        return (RETURN_CODE)(reply[4] << 8) + reply[5];
+                    else if (reply.Length == 2 && reply[0] == IDTechComm.NAK)
+                        return RETURN_CODE.NO_BUFFER_ERROR_EMV + reply[1];
                     else
                         return RETURN_CODE.NULL_DATA_ERROR;
                 }
@@ -1760,7 +1756,7 @@ namespace Augusta_KB_device
                 return result;
             }
 
-            response = temp;
+            response = reply;
 
             return result;
         }
@@ -1768,7 +1764,7 @@ namespace Augusta_KB_device
         public static RETURN_CODE device_sendMacDataCommand(Byte taskID, byte[] functionID, byte[] data, Boolean macData, ref byte[] response)
         {
 
-            byte[] temp = new byte[1];
+            byte[] reply = new byte[1];
             byte[] command = new byte[1];
             // macCommand is taskID, then 0x46, then the function ID bytes.
             byte[] macCommand = new byte[2 + functionID.Length];
@@ -1783,21 +1779,21 @@ namespace Augusta_KB_device
             if (command.Length < 2)
                 return RETURN_CODE.UNKNOWN_TX_ERROR;
 
-            RETURN_CODE result = IDTechComm.sendCommand(command, ref temp, lrc);
+            RETURN_CODE result = IDTechComm.sendCommand(command, ref reply, lrc);
             if (result != RETURN_CODE.SUCCESS)
                 return result;
 
-            if (!(temp[0] == IDTechComm.ACK))
+            if (!(reply[0] == IDTechComm.ACK))
             {
-                if ((temp.Length == 3 || temp.Length == 6) && temp[0] == IDTechComm.NAK)
-                    return (RETURN_CODE)(temp[1] << 8) + temp[2];
-                else if (temp.Length == 2 && temp[0] == IDTechComm.NAK)
-                    return RETURN_CODE.NO_BUFFER_ERROR_EMV + temp[1];
+                if ((reply.Length == 3 || reply.Length == 6) && reply[0] == IDTechComm.NAK)
+                    return (RETURN_CODE)(reply[1] << 8) + reply[2];
+                else if (reply.Length == 2 && reply[0] == IDTechComm.NAK)
+                    return RETURN_CODE.NO_BUFFER_ERROR_EMV + reply[1];
                 else
                     return RETURN_CODE.NULL_DATA_ERROR;
             }
 
-            response = temp;
+            response = reply;
 
             return result;
         }
