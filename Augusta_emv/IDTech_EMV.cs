@@ -107,13 +107,11 @@ namespace Augusta_emv
 
             if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
-                int length = 0; 
-                // length is 0, so the check value is every byte after the status byte,
-                // hex-encoded.
-                byte[] kcv = new byte[received.Length - 1 - length];
+                // The check value is every byte after the status byte, hex-encoded.
+                byte[] kcv = new byte[received.Length - 1];
 
-                for (int i = 0; i < received.Length - 1 - length; i++)
-                    kcv[i] = received[i + length + 1];
+                for (int i = 0; i < received.Length - 1; i++)
+                    kcv[i] = received[i + 1];
 
                 response = Common.getHexStringFromBytes(kcv);
 
@@ -160,12 +158,11 @@ namespace Augusta_emv
 
             if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
-                int length = 0;
                 // This copies all bytes after the status byte, the same as the kernel check value.
-                byte[] kcv = new byte[received.Length - 1 - length];
+                byte[] kcv = new byte[received.Length - 1];
 
-                for (int i = 0; i < received.Length - 1 - length; i++)
-                    kcv[i] = received[i + length + 1];
+                for (int i = 0; i < received.Length - 1; i++)
+                    kcv[i] = received[i + 1];
 
                 response = Common.getHexStringFromBytes(kcv);
 
@@ -675,12 +672,9 @@ namespace Augusta_emv
 
             if (received[0] == IDTechComm.ACK && received.Length >= 2)
             {
-                byte[] tlvArray = null;
-
-                int length = 0;
-                // length is 0, so everything after the status byte goes to the TLV parser.
-                tlvArray = new byte[received.Length - 1 - length];
-                Array.Copy(received, 1 + length, tlvArray, 0, tlvArray.Length);
+                // Everything after the status byte goes to the TLV parser.
+                byte[] tlvArray = new byte[received.Length - 1];
+                Array.Copy(received, 1, tlvArray, 0, tlvArray.Length);
 
                 // tlv is always replaced with a new object on ACK, even when the TLV is empty.
                 tlv = new IDTTransactionData();
@@ -1481,9 +1475,9 @@ namespace Augusta_emv
                 // next command.
                 IDT_Device.sendCallback(DeviceState.TransactionCancelled, null, null, null, RETURN_CODE.SUCCESS);
                 Debug.WriteLine("emv_cancelTransaction 11");
-                IDTechComm m_idt = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 Debug.WriteLine("emv_cancelTransaction 12");
                 Common.pause(200);
@@ -1542,11 +1536,11 @@ namespace Augusta_emv
 
             string allowFallback = IDT_Device._allowFallback ? "01" : "00";
 
-            IDTechComm m_idt = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
+            IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
             // processingEMV is raised before the start command and lowered again on send failure
             // or a bad response. A NAK status code returns with it still raised.
-            if (m_idt != null)
-                m_idt.processingEMV = true;
+            if (comm != null)
+                comm.processingEMV = true;
 
             string sTimeout = Common.getTimeout(timeout);
 
@@ -1679,28 +1673,27 @@ namespace Augusta_emv
                 // TLV so it follows every caller-supplied and defaulted tag. Auto-authenticate is
                 // switched on in the same branch, so emv_authenticateTransaction later substitutes
                 // the stored tags.
-                string updatedTLV = Common.getHexStringFromBytes(tlv) + "DFEE1A4457DF4ADF4C849F395F349F279F029F039F349F359F1E9F539F099F41DF4D9F269F10829F369F37959A9C9F339F15DF4FDF4F9F075F255F24DF4BDFEE23DFEE25DFEE265A";
-                tlv = Common.getByteArray(updatedTLV);
+                tlv = Common.getByteArray(Common.getHexStringFromBytes(tlv) + "DFEE1A4457DF4ADF4C849F395F349F279F029F039F349F359F1E9F539F099F41DF4D9F269F10829F369F37959A9C9F339F15DF4FDF4F9F075F255F24DF4BDFEE23DFEE25DFEE265A");
             }
             // The key-status and encryption checks run once. needCheckDataKeyExist is cleared at
             // the end of this block, so later transactions reuse the cached isCheckDataKeyExist
             // and isMSREncryptionEnabled.
             if(IDT_Device.needCheckDataKeyExist)
             {
-                byte[] reFM2 = null;
+                byte[] keyStatus = null;
                 //check if supports data key
-                status = IDT_Device.sharedController.device_getKeyStatus(ref reFM2);
+                status = IDT_Device.sharedController.device_getKeyStatus(ref keyStatus);
                 // A SUCCESS status with a reply is needed before byte 3 is inspected. Otherwise
                 // isCheckDataKeyExist keeps its previous value.
-                if (status == RETURN_CODE.SUCCESS && reFM2 != null)
+                if (status == RETURN_CODE.SUCCESS && keyStatus != null)
                 {
                     // Only 0x01 at index 3 counts as the data key being present. 0xFF and any
                     // other value are both treated as absent.
-                    if (reFM2[3] == 0x01)
+                    if (keyStatus[3] == 0x01)
                     {
                         IDT_Device.isCheckDataKeyExist = true;
                     }
-                    else if (reFM2[3] == 0xFF)
+                    else if (keyStatus[3] == 0xFF)
                     {
                         IDT_Device.isCheckDataKeyExist = false;
                     }
@@ -1726,12 +1719,12 @@ namespace Augusta_emv
                 IDT_Device.needCheckDataKeyExist = false;
             }
 
-            byte isRed = 0;
-            IDT_Device.sharedController.icc_getICCReaderStatus(ref isRed);
+            byte iccReaderStatus = 0;
+            IDT_Device.sharedController.icc_getICCReaderStatus(ref iccReaderStatus);
             // Bit 0x02 of the ICC reader status is taken as card present. The LED then flashes
             // (mode 2, 500) while waiting for insertion, or stays on (mode 1) when a card is
             // already seated, and _ledStatus records which.
-            bool isCardExist = ((isRed & 0x02) == 0x02); 
+            bool isCardExist = ((iccReaderStatus & 0x02) == 0x02); 
 
             if (!isCardExist)
             {
@@ -1759,8 +1752,8 @@ namespace Augusta_emv
 
             if (status != RETURN_CODE.SUCCESS)
             {
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 IDT_Device.emvEvent = false;
                 return status;
@@ -1795,8 +1788,8 @@ namespace Augusta_emv
             else
             {
                 IDT_Device.emvEvent = false;
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 return RETURN_CODE.BAD_RESPONSE;
             }
@@ -1901,8 +1894,7 @@ namespace Augusta_emv
                 sb.Append(KSN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(KSN));
                 sb.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
-            byte[] tempData = Common.getByteArray("72490206" + sb.ToString());
-            data = tempData;
+            data = Common.getByteArray("72490206" + sb.ToString());
             if (data.Length < 2)
                 return RETURN_CODE.SDK_PARAM_ERR;
 
@@ -1947,8 +1939,7 @@ namespace Augusta_emv
             sb.Append(MSR.Length.ToString("X2") + "00");
             sb.Append(Common.getHexStringFromBytes(MSR));
 
-            byte[] tempData = Common.getByteArray("72490306" + sb.ToString());
-            data = tempData;
+            data = Common.getByteArray("72490306" + sb.ToString());
             if (data.Length < 2)
                 return RETURN_CODE.SDK_PARAM_ERR;
 
@@ -2001,9 +1992,9 @@ namespace Augusta_emv
             byte[] received = new byte[1];
             byte[] data = new byte[1];
 
-            IDTechComm m_idt = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
-            if (m_idt != null)
-                m_idt.processingEMV = true;
+            IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
+            if (comm != null)
+                comm.processingEMV = true;
 
             if (updatedTLV == null)
                 updatedTLV = new byte[0];
@@ -2020,8 +2011,7 @@ namespace Augusta_emv
                 // In alternate mode the same fixed tag block used by emv_startTransaction is
                 // appended to the outgoing TLV. The command is then rebuilt so the block sits
                 // after the force-online flag and the timeout.
-                string updatedTLV2 = Common.getHexStringFromBytes(updatedTLV) + "DFEE1A4457DF4ADF4C849F395F349F279F029F039F349F359F1E9F539F099F41DF4D9F269F10829F369F37959A9C9F339F15DF4FDF4F9F075F255F24DF4BDFEE23DFEE25DFEE265A";
-                updatedTLV = Common.getByteArray(updatedTLV2);
+                updatedTLV = Common.getByteArray(Common.getHexStringFromBytes(updatedTLV) + "DFEE1A4457DF4ADF4C849F395F349F279F029F039F349F359F1E9F539F099F41DF4D9F269F10829F369F37959A9C9F339F15DF4FDF4F9F075F255F24DF4BDFEE23DFEE25DFEE265A");
 
                 data = Common.getByteArray("72460502" + sForce + sTimeout + Common.getHexStringFromBytes(updatedTLV));
             }
@@ -2036,8 +2026,8 @@ namespace Augusta_emv
             RETURN_CODE status = IDTechComm.sendCommand(data, ref received, true);
             if (status != RETURN_CODE.SUCCESS)
             {
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 return status;
             }
@@ -2066,8 +2056,8 @@ namespace Augusta_emv
                 {
                     Task.Factory.StartNew(() => IDT_Device.sharedController.device_listenForCardRemoval());
                 }
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 return RETURN_CODE.BAD_RESPONSE;
             }
@@ -2088,9 +2078,9 @@ namespace Augusta_emv
             byte[] received = new byte[1];
             byte[] data = new byte[1];
 
-            IDTechComm m_idt = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
-            if (m_idt != null)
-                m_idt.processingEMV = true;
+            IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType());
+            if (comm != null)
+                comm.processingEMV = true;
 
             // The flag is inverted: a communications error sends "00" and a normal completion
             // sends "01".
@@ -2140,8 +2130,8 @@ namespace Augusta_emv
             RETURN_CODE status = IDTechComm.sendCommand(data, ref received, true);
             if (status != RETURN_CODE.SUCCESS)
             {
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 return status;
             }
@@ -2165,8 +2155,8 @@ namespace Augusta_emv
             }
             else
             {
-                if (m_idt != null)
-                    m_idt.processingEMV = false;
+                if (comm != null)
+                    comm.processingEMV = false;
                 Profile.resumeListen();
                 return RETURN_CODE.BAD_RESPONSE;
             }
