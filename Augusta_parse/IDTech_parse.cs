@@ -22,9 +22,9 @@ namespace Augusta_parse
     {
         public static string DLL_Version()
         {
-            string p = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ProductName;
-            string v = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
-            return string.Format("{0}, Version {1}\r\n", p, v);
+            string productName = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ProductName;
+            string versionName = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
+            return string.Format("{0}, Version {1}\r\n", productName, versionName);
 
         }
 
@@ -344,10 +344,10 @@ namespace Augusta_parse
 
 
         //  process notification data sent by the device
-        private static bool processNotification(byte[] respI)
+        private static bool processNotification(byte[] resData)
         {
             EVENT_NOTIFICATION_Types eventNotification = 0;
-            bool notificationAvail = Common.checkNotification(respI, ref eventNotification);
+            bool notificationAvail = Common.checkNotification(resData, ref eventNotification);
             if (notificationAvail == true)
             {
                 RETURN_CODE rc_Notification = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -986,20 +986,20 @@ namespace Augusta_parse
                             return;
                         }
 
-                        int iccFlg = 0;
+                        int headerOffset = 0;
                         if (IDT_Device._protocolType == DEVICE_PROTOCOL_Types.kDeviceProtocolSpecVSP)
-                            iccFlg = 8;
-                        if ((resData[6 + iccFlg] & 0x01) == 0x00) cData.iccPresent = 1;
+                            headerOffset = 8;
+                        if ((resData[6 + headerOffset] & 0x01) == 0x00) cData.iccPresent = 1;
 
                         //	Chip card was not detected
                         if (cData.iccPresent == 0)
                             cData.iccPresent = 2;
 
                         cData.captureEncryptType = IDTechSDK.CAPTURE_ENCRYPT_TYPE.AES;
-                        if ((resData[6 + iccFlg] & 0x06) == 0x00) cData.captureEncryptType = IDTechSDK.CAPTURE_ENCRYPT_TYPE.TripleDES;
+                        if ((resData[6 + headerOffset] & 0x06) == 0x00) cData.captureEncryptType = IDTechSDK.CAPTURE_ENCRYPT_TYPE.TripleDES;
 
                         //  first byte set the bit masks for attributes
-                        IDTTransactionData.setTransactionAttributes(resData[6 + iccFlg], ref cData);
+                        IDTTransactionData.setTransactionAttributes(resData[6 + headerOffset], ref cData);
 
                         IDT_Device.emvEvent = false;
                         int dataLength = resData.Length - 10;
@@ -1020,7 +1020,7 @@ namespace Augusta_parse
                         {
                             Debug.WriteLine("processReceivedData step7");
 
-                            iccFlg = 5;
+                            headerOffset = 5;
                             dataLength = resData[11] * 256 + resData[10];
 
                             int tagDataLength = resData[9] * 256 + resData[8];
@@ -1029,22 +1029,22 @@ namespace Augusta_parse
                         }
 
 
-                        if (dataLength > 2000 || !fitsIn(resData, 7 + iccFlg, dataLength))
+                        if (dataLength > 2000 || !fitsIn(resData, 7 + headerOffset, dataLength))
                         {
                             IDT_Device.resetSDKStatus();
                             return;
                         }
 
                         byte[] emvBytes = new byte[dataLength];
-                        Array.Copy(resData, 7 + iccFlg, emvBytes, 0, emvBytes.Length);
+                        Array.Copy(resData, 7 + headerOffset, emvBytes, 0, emvBytes.Length);
 
-                        if (hasMAC && fitsIn(resData, 7 + iccFlg + emvBytes.Length + 20, 10))
+                        if (hasMAC && fitsIn(resData, 7 + headerOffset + emvBytes.Length + 20, 10))
                         {
                             cData.mac = new byte[16];
-                            Array.Copy(resData, 7 + iccFlg + emvBytes.Length + 2, cData.mac, 0, 16);
+                            Array.Copy(resData, 7 + headerOffset + emvBytes.Length + 2, cData.mac, 0, 16);
 
                             cData.macKSN = new byte[10];
-                            Array.Copy(resData, 7 + iccFlg + emvBytes.Length + 20, cData.macKSN, 0, 10);
+                            Array.Copy(resData, 7 + headerOffset + emvBytes.Length + 20, cData.macKSN, 0, 10);
                         }
 
                         IDT_Device._tagQueue = new byte[emvBytes.Length];
@@ -1078,9 +1078,9 @@ namespace Augusta_parse
                                 tagDictionary.TryGetValue("DFEE23", out msrData);
                                 if (msrData != null && msrData.Length > 6)
                                 {
-                                    byte[] themsrData = Common.getByteArray(msrData);
-                                    byte[] encryptedMSR = new byte[themsrData.Length - 6];
-                                    Array.Copy(themsrData, 3, encryptedMSR, 0, encryptedMSR.Length);
+                                    byte[] msrDataBytes = Common.getByteArray(msrData);
+                                    byte[] encryptedMSR = new byte[msrDataBytes.Length - 6];
+                                    Array.Copy(msrDataBytes, 3, encryptedMSR, 0, encryptedMSR.Length);
                                     Common.parserEnhancedEncryptionMSRFormat(cData, encryptedMSR);
                                 }
 
@@ -1463,8 +1463,8 @@ namespace Augusta_parse
                                             }
 
                                             //	parse TLV - first index past 01, this tag length is going in
-                                            byte[] tagStream02 = Common.subBytes(resData, index, clearingRecLength);
-                                            Dictionary<string, Dictionary<string, string>> responseData = Common.processTLV(tagStream02);
+                                            byte[] tagStream = Common.subBytes(resData, index, clearingRecLength);
+                                            Dictionary<string, Dictionary<string, string>> responseData = Common.processTLV(tagStream);
                                             Dictionary<string, string> responseDataUnencrypted = new Dictionary<string, string>();
                                             responseData.TryGetValue("unencrypted", out responseDataUnencrypted);
 
@@ -1476,8 +1476,8 @@ namespace Augusta_parse
 
                                     if (index < infoLength + 5)
                                     {
-                                        byte[] tagStream02 = Common.subBytes(resData, index, resData.Length - 2 - index);
-                                        Common.processTLVStream(tagStream02, ref cData);
+                                        byte[] tagStream = Common.subBytes(resData, index, resData.Length - 2 - index);
+                                        Common.processTLVStream(tagStream, ref cData);
 
                                         Dictionary<string, string> tagDictionary = null;
                                         if (cData != null && cData.emv_unencryptedTags != null)
@@ -1488,10 +1488,10 @@ namespace Augusta_parse
                                             tagDictionary.TryGetValue("FFEE01", out stateData);
                                             if (stateData != null)
                                             {
-                                                Dictionary<string, string> t = Common.processTLVUnencrypted(Common.getByteArray(stateData));
-                                                if (t != null)
+                                                Dictionary<string, string> stateTags = Common.processTLVUnencrypted(Common.getByteArray(stateData));
+                                                if (stateTags != null)
                                                 {
-                                                    t.TryGetValue("DF30", out stateData);
+                                                    stateTags.TryGetValue("DF30", out stateData);
                                                     if (stateData != null)
                                                     {
                                                         if (!stateData.Equals("00"))
@@ -1558,7 +1558,7 @@ namespace Augusta_parse
                                     int tagLength = 0;
                                     Dictionary<string, string> responseData = null;
                                     int descriptor = 0;
-                                    byte[] b = null;
+                                    byte[] tagBytes = null;
                                     while (i < resData.Length - 3)
                                     {
                                         if (resData[i] == 0x01)  //  GLA V3 SCR001B Mode B Only
@@ -1572,19 +1572,19 @@ namespace Augusta_parse
                                             if (resData[i] == 0x00)  //  Skip the standard EMV clearing record header
                                                 i++;
                                             descriptor = Common.getNextTag(resData, i, ref responseData, ref tagLength);
-                                            b = Common.encodeTags(responseData);
+                                            tagBytes = Common.encodeTags(responseData);
                                             i += tagLength;
 
                                             switch (descriptor)
                                             {
                                                 case 0:
-                                                    cData.emv_unencryptedTags = Common.combineByteArrays(cData.emv_unencryptedTags, b);
+                                                    cData.emv_unencryptedTags = Common.combineByteArrays(cData.emv_unencryptedTags, tagBytes);
                                                     break;
                                                 case 1:
-                                                    cData.emv_encryptedTags = Common.combineByteArrays(cData.emv_encryptedTags, b);
+                                                    cData.emv_encryptedTags = Common.combineByteArrays(cData.emv_encryptedTags, tagBytes);
                                                     break;
                                                 case 2:
-                                                    cData.emv_maskedTags = Common.combineByteArrays(cData.emv_maskedTags, b);
+                                                    cData.emv_maskedTags = Common.combineByteArrays(cData.emv_maskedTags, tagBytes);
                                                     break;
                                                 default:
                                                     break;
@@ -1649,8 +1649,8 @@ namespace Augusta_parse
                                                 clearingRecLength = upperByte * 256 + lowerByte;
                                             }	
                                             //	parse TLV - first index past 01, this tag length is going in
-                                            byte[] tagStream02 = Common.subBytes(resData, index, clearingRecLength);
-                                            Dictionary<string, Dictionary<string, string>> responseData = Common.processTLV(tagStream02);
+                                            byte[] tagStream = Common.subBytes(resData, index, clearingRecLength);
+                                            Dictionary<string, Dictionary<string, string>> responseData = Common.processTLV(tagStream);
                                             Dictionary<string, string> responseDataUnencrypted = new Dictionary<string, string>();
                                             responseData.TryGetValue("unencrypted", out responseDataUnencrypted);
 
@@ -1662,8 +1662,8 @@ namespace Augusta_parse
 
                                     if (index < dataLength + 14)
                                     {
-                                        byte[] tagStream02 = Common.subBytes(resData, index, resData.Length - 2 - index);
-                                        Common.processTLVStream(tagStream02, ref cData);
+                                        byte[] tagStream = Common.subBytes(resData, index, resData.Length - 2 - index);
+                                        Common.processTLVStream(tagStream, ref cData);
 
                                         Dictionary<string, string> tagDictionary = null;
                                         if (cData != null && cData.emv_unencryptedTags != null)
@@ -1674,10 +1674,10 @@ namespace Augusta_parse
                                             tagDictionary.TryGetValue("FFEE01", out stateData);
                                             if (stateData != null)
                                             {
-                                                Dictionary<string, string> t = Common.processTLVUnencrypted(Common.getByteArray(stateData));
-                                                if (t != null)
+                                                Dictionary<string, string> stateTags = Common.processTLVUnencrypted(Common.getByteArray(stateData));
+                                                if (stateTags != null)
                                                 {
-                                                    t.TryGetValue("DF30", out stateData);
+                                                    stateTags.TryGetValue("DF30", out stateData);
                                                     if (stateData != null)
                                                     {
                                                         if (!stateData.Equals("00"))
@@ -1711,8 +1711,8 @@ namespace Augusta_parse
                                 if (dataLength > 4)
                                 {
                                     //  tags
-                                    byte[] tagStream02 = Common.subBytes(resData, index, dataLength - 4);
-                                    Common.processTLVStream(tagStream02, ref cData);
+                                    byte[] tagStream = Common.subBytes(resData, index, dataLength - 4);
+                                    Common.processTLVStream(tagStream, ref cData);
 
                                     Dictionary<string, string> tagDictionary = null;
                                     if (cData != null && cData.emv_unencryptedTags != null)
@@ -1723,10 +1723,10 @@ namespace Augusta_parse
                                         tagDictionary.TryGetValue("FFEE01", out stateData);
                                         if (stateData != null)
                                         {
-                                            Dictionary<string, string> t = Common.processTLVUnencrypted(Common.getByteArray(stateData));
-                                            if (t != null)
+                                            Dictionary<string, string> stateTags = Common.processTLVUnencrypted(Common.getByteArray(stateData));
+                                            if (stateTags != null)
                                             {
-                                                t.TryGetValue("DF30", out stateData);
+                                                stateTags.TryGetValue("DF30", out stateData);
                                                 if (stateData != null)
                                                 {
                                                     if (!stateData.Equals("00"))
@@ -1766,9 +1766,9 @@ namespace Augusta_parse
                         tagDictionary.TryGetValue("DFEE23", out msrData);
                         if (msrData != null && msrData.Length > 6)
                         {
-                            byte[] themsrData = Common.getByteArray(msrData);
-                            byte[] encryptedMSR = new byte[themsrData.Length - 6];
-                            Array.Copy(themsrData, 3, encryptedMSR, 0, encryptedMSR.Length);
+                            byte[] msrDataBytes = Common.getByteArray(msrData);
+                            byte[] encryptedMSR = new byte[msrDataBytes.Length - 6];
+                            Array.Copy(msrDataBytes, 3, encryptedMSR, 0, encryptedMSR.Length);
                             Common.parserEnhancedEncryptionMSRFormat(cData, encryptedMSR);
                         }
 
