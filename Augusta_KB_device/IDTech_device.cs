@@ -64,8 +64,8 @@ namespace Augusta_KB_device
 
             byte[] message = Encoding.UTF8.GetBytes(text);
 
-            SHA256Managed hashString = new SHA256Managed();
-            byte[] hashValue = hashString.ComputeHash(message);
+            SHA256Managed sha256 = new SHA256Managed();
+            byte[] hashValue = sha256.ComputeHash(message);
             hash = string.Empty;
             foreach (byte x in hashValue)
             {
@@ -1354,26 +1354,26 @@ namespace Augusta_KB_device
                 return RETURN_CODE.NULL_DATA_ERROR;
             Array.Copy(response, 14, temp, 0, temp.Length);
 
-            String t = "";
-            int j = 0;
+            String digits = "";
+            int position = 0;
 
             // The payload holds two NUL-terminated ASCII decimals: device space, then flash space.
-            // j ends on the last digit of the first number.
+            // position ends on the last digit of the first number.
             for (int i = 0; (i < temp.Length) && (temp[i] != 0); i++)
             {
-                t += ((char)temp[i]).ToString();
-                j = i;
+                digits += ((char)temp[i]).ToString();
+                position = i;
             }
 
-            device = Convert.ToInt32(t);
+            device = Convert.ToInt32(digits);
             // Adding 2 steps over the NUL to the first digit of the second number. Example:
-            // "1024\0512\0" gives j = 3, so reading starts at 5.
-            j = j + 2;
-            t = "";
-            for (int i = j; (i < temp.Length) && (temp[i] != 0); i++)
-                t += ((char)temp[i]).ToString();
+            // "1024\0512\0" gives position = 3, so reading starts at 5.
+            position = position + 2;
+            digits = "";
+            for (int i = position; (i < temp.Length) && (temp[i] != 0); i++)
+                digits += ((char)temp[i]).ToString();
 
-            flash = Convert.ToInt32(t);
+            flash = Convert.ToInt32(digits);
 
             return result;
         }
