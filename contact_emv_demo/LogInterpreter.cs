@@ -186,7 +186,7 @@ namespace contact_emv_demo
 
             //LCD Display Control
             string LCD_DISPLAY_CONTROL = "49 72 01";
-            string LCD_RESPONSE = "72 49 01";
+            string LCD_RESPONSE_COMMAND = "72 49 01";
             if (commandStr.IndexOf(LCD_DISPLAY_CONTROL) == 0)
             {
                 returnVal.Add(new DataStreamModel(commandStr, DataStreamModel.DATA_TYPE.COMMAND, foundCommand.commandDescription));
@@ -197,7 +197,7 @@ namespace contact_emv_demo
                     returnVal.AddRange(interpretedLCDDisplayControl);
                 }
             }
-            else if (commandStr.IndexOf(LCD_RESPONSE) == 0)
+            else if (commandStr.IndexOf(LCD_RESPONSE_COMMAND) == 0)
             {
                 returnVal.Add(new DataStreamModel(commandStr, DataStreamModel.DATA_TYPE.COMMAND, foundCommand.commandDescription));
                 

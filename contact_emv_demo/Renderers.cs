@@ -142,18 +142,18 @@ namespace contact_emv_demo
                 //3a. generate name cell
                 ResultTextModel nameResult = new ResultTextModel(TLV.Key, null, false, true, true, true, Brushes.Blue);
                 Run nameFormatted = generateFormattedResult(nameResult);
-                TLVDatabaseModel ele = TLVDatabaseModel.getTLVDataFromDatabase(TLV.Key);
-                string nameDescription = ele != null ? ele.description : "";
-                string nameName = ele != null ? ele.name : null;
+                TLVDatabaseModel tagInfo = TLVDatabaseModel.getTLVDataFromDatabase(TLV.Key);
+                string nameDescription = tagInfo != null ? tagInfo.description : "";
+                string tagName = tagInfo != null ? tagInfo.name : null;
 
                 RichTextBox nameCell = wrapInRichTextBox(nameFormatted, new Thickness(0), Brushes.Black);
                 Border nameCellBorder = wrapInBorder(nameCell, Brushes.Black, new Thickness(0.5), new Thickness(0, 5, 5, 5));
 
                 // The tag's name goes on a second line only when the database knows the tag.
-                if (nameName != null)
+                if (tagName != null)
                 {
                     Paragraph paragraph = (Paragraph) nameCell.Document.Blocks.FirstBlock;
-                    paragraph.Inlines.Add(String.Format("\r\n{0}", nameName));
+                    paragraph.Inlines.Add(String.Format("\r\n{0}", tagName));
                 }
 
                 Grid.SetColumn(nameCellBorder, 0);
@@ -367,10 +367,10 @@ namespace contact_emv_demo
             // created above, not null. The Run then gets an empty tooltip.
             if (result.isUseRichTooltip)
             {
-                TLVDatabaseModel ele = TLVDatabaseModel.getTLVDataFromDatabase(result.text);
-                if (ele != null)
+                TLVDatabaseModel tagInfo = TLVDatabaseModel.getTLVDataFromDatabase(result.text);
+                if (tagInfo != null)
                 {
-                    tooltip = generateRichTagTooltip(ele);
+                    tooltip = generateRichTagTooltip(tagInfo);
                     // The 20-second show duration gives time to read the longer multi-row rich
                     // tooltip.
                     style.Setters.Add(new Setter(ToolTipService.ShowDurationProperty, 20000));
@@ -702,18 +702,18 @@ namespace contact_emv_demo
                 // Only one special-tags window is kept open; the previous one is closed before the
                 // new one replaces it.
                 if (previousSpecialTagsWindow != null) previousSpecialTagsWindow.Close();
-                SpecialTagsWindow reportsWindow = new SpecialTagsWindow();
+                SpecialTagsWindow specialTagsWindow = new SpecialTagsWindow();
 
                 // FindName returns null when the window has no element named "tab" plus the tag.
                 // In that case the cast and the TabIndex read throw, so every special tag needs a
                 // matching tab in that window.
-                int tagTabIndex = ((TabItem) reportsWindow.FindName(string.Format("tab{0}", tag))).TabIndex;
-                ((TabControl)reportsWindow.FindName("tabs")).SelectedIndex = tagTabIndex;
+                int tagTabIndex = ((TabItem) specialTagsWindow.FindName(string.Format("tab{0}", tag))).TabIndex;
+                ((TabControl)specialTagsWindow.FindName("tabs")).SelectedIndex = tagTabIndex;
 
                 closeOpenPopups();
-                reportsWindow.Show();
+                specialTagsWindow.Show();
 
-                previousSpecialTagsWindow = reportsWindow;
+                previousSpecialTagsWindow = specialTagsWindow;
             };
 
             popupData.Inlines.Clear();
